@@ -100,6 +100,8 @@ namespace LISST_TAU
             {
                 DisablePlot.IsChecked = true;
             }
+            AutoMax.IsChecked = Properties.Settings.Default.YScaleMaxAuto;
+            AutoMin.IsChecked = Properties.Settings.Default.YScaleMinAuto;
           
             // Set extra menu buttons to disabled in case user makes selections before instrument is connected (prevents null reference errors)
             New_Cal.IsEnabled = false;
