@@ -84,6 +84,7 @@ namespace SequoiaComms
         /// <returns>the time that the instrument reports, or "" when it gives none before the port's read times out</returns>
         public static string setClock(SerialPort port, DateTime time)
         {
+            port.DiscardInBuffer();
             port.Write("sc " + time.ToString(TimeFormat, CultureInfo.InvariantCulture) + "\r");
             var reported = "";
             try
