@@ -34,6 +34,7 @@ namespace SequoiaComms
             if (autoSearch)
                 names.AddRange(SerialPort.GetPortNames().Where(name => name != first));
 
+            var answers = prompt.Concat(sleep).ToArray();
             port = new SerialPort();
             foreach (var name in names)
             {
@@ -47,7 +48,7 @@ namespace SequoiaComms
                         port.DiscardInBuffer();
                         port.Write(new byte[] { 0x03 }, 0, 1); //0x03 = ^C
                         port.Write("\r");
-                        if (Answers(port, prompt.Concat(sleep).ToArray()))
+                        if (Answers(port, answers))
                         {
                             lastCom = name;
                             return true;

@@ -37,7 +37,6 @@ namespace LISST_TAU
         {
             Tau_Port = port;
             Tau_Port.DataReceived += Port_DataReceived;
-            Input.Focus();
         }
 
         private void Connect_Click(object sender, RoutedEventArgs e)
