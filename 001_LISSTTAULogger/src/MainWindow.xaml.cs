@@ -49,6 +49,7 @@ namespace LISST_TAU
         bool Calibrating;
 
         SerialPort Tau_Port;
+        Task PortReader = Task.CompletedTask; // the search or the reader that uses Tau_Port now
         string LogFile = "";
 
         readonly string[] prompt = { "TAU:>" };
@@ -115,7 +116,7 @@ namespace LISST_TAU
 
             BeamCRadioButton.IsChecked = true;
             Running = true;
-            Task.Factory.StartNew(SearchOrParse);
+            PortReader = Task.Run(SearchOrParse);
         }
 
         void OnClose(object sender, CancelEventArgs e)
@@ -155,9 +156,11 @@ namespace LISST_TAU
                     SN = keyDat[1].Trim();
                     break;
                 case "Calibration date":
-                    //Format sample: Calibration date: 2020-03-20T10:33:44
-                    DateTime dtTemp = DateTime.ParseExact(keyDat[1].Trim(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-                    CalibrationDate = dtTemp.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    //Format sample: Calibration date: 2020-03-20T10:33:44; a date in another form is shown as it is
+                    if (DateTime.TryParseExact(keyDat[1].Trim(), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dtTemp))
+                        CalibrationDate = dtTemp.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    else
+                        CalibrationDate = keyDat[1].Trim();
                     break;
                 default:
                     return false;
@@ -165,7 +168,7 @@ namespace LISST_TAU
             return true;
         }
 
-        private async void SearchOrParse()
+        private async Task SearchOrParse()
         {
             // Change GUI to indicate search is underway
             Dispatcher.Invoke(() =>
@@ -249,14 +252,21 @@ namespace LISST_TAU
 
                 //Read Current Calibration Information
                 int count = 0;
-                string line = Tau_Port.ReadLine();
                 StatusString = "";
-                while (!line.Contains(prompt[0]) && count < 40)//Max of 40 lines of data which read the calibration
+                try
                 {
-                    ReadDSParameter(line);
-                    Tau_Port.Write("\r");
-                    line = Tau_Port.ReadLine();
-                    count++;
+                    string line = Tau_Port.ReadLine();
+                    while (!line.Contains(prompt[0]) && count < 40)//Max of 40 lines of data which read the calibration
+                    {
+                        ReadDSParameter(line);
+                        Tau_Port.Write("\r");
+                        line = Tau_Port.ReadLine();
+                        count++;
+                    }
+                }
+                catch
+                {
+                    // No answer, or the port is gone: parseInput's reads then fail too, and start a new search
                 }
             });
 
@@ -542,7 +552,7 @@ namespace LISST_TAU
                         Cal_Info.IsEnabled = false;
                         ACB.Foreground = new SolidColorBrush(Colors.Black);
                     });
-                    Task.Factory.StartNew(SearchOrParse);
+                    PortReader = Task.Run(SearchOrParse);
                 }
             }
         }
@@ -992,7 +1002,7 @@ namespace LISST_TAU
             if (Connected)
             {
                 Running = false;
-                Thread.Sleep(1000);
+                await PortReader;
                 //Send ^C to get the attention of the LISST-Tau
                 Tau_Port.Write(new byte[] { 0x03 }, 0, 1);  //0x03 = ^C
                 Thread.Sleep(50);
@@ -1005,7 +1015,7 @@ namespace LISST_TAU
                 await LoadStatus();
 
                 Running = true;
-                Task.Factory.StartNew(parseInput);
+                PortReader = Task.Factory.StartNew(parseInput);
             }
             else
             {
@@ -1023,7 +1033,7 @@ namespace LISST_TAU
             if (Connected)
             {
                 Running = false;
-                Thread.Sleep(1000);
+                await PortReader;
                 //Send ^C to get the attention of the LISST-Tau
                 Tau_Port.Write(new byte[] { 0x03 }, 0, 1);  //0x03 = ^C
                 Thread.Sleep(50);
@@ -1041,18 +1051,19 @@ namespace LISST_TAU
                 await LoadStatus();
 
                 Running = true;
-                Task.Factory.StartNew(parseInput);
+                PortReader = Task.Factory.StartNew(parseInput);
             }
             else
             {
                 Terminal trm;
                 Running = false;
+                await PortReader;
                 trm = new Terminal(19200);
                 trm.Owner = Application.Current.MainWindow;
                 trm.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 trm.ShowDialog();
                 Running = true;
-                Task.Factory.StartNew(parseInput);
+                PortReader = Task.Run(SearchOrParse);
             }
         }
 
@@ -1119,7 +1130,7 @@ namespace LISST_TAU
                     return; //cancel changing clock
 
                 Running = false;
-                Thread.Sleep(1000);
+                await PortReader;
                 //Send ^C to get the attention of the LISST-Tau
                 Tau_Port.Write(new byte[] { 0x03 }, 0, 1);  //0x03 = ^C
                 Thread.Sleep(500);
@@ -1139,7 +1150,7 @@ namespace LISST_TAU
                 await LoadStatus();
 
                 Running = true;
-                Task.Factory.StartNew(parseInput);
+                PortReader = Task.Factory.StartNew(parseInput);
 
             }
             else
@@ -1164,7 +1175,7 @@ namespace LISST_TAU
             Gear.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("cogwheel.png", UriKind.Relative));
         }
 
-        private void ComSettings_Click(object sender, RoutedEventArgs e)
+        private async void ComSettings_Click(object sender, RoutedEventArgs e)
         {
             bool AutoSerch = Properties.Settings.Default.AutoSearch;
             string currSelectedComPort = Properties.Settings.Default.UserSetCom;
@@ -1189,10 +1200,10 @@ namespace LISST_TAU
                     Tau_Port.Dispose();
                 }
 
-                Thread.Sleep(2000);
+                await PortReader;
 
                 Running = true;
-                Task.Factory.StartNew(SearchOrParse);
+                PortReader = Task.Run(SearchOrParse);
             }
         }
 
