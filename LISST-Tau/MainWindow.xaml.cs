@@ -293,13 +293,13 @@ namespace LISST_TAU
                     {
                         curPoint.timeStamp = new DateTime(1970, 1, 1, 0, 0, 0);
                     }
-                    curPoint.secondsFromStart = int.TryParse(items[2], NumberStyles.Any, CultureInfo.InvariantCulture, out int seconds2) ? seconds2 : 0;
-                    curPoint.refNet = int.TryParse(items[3], NumberStyles.Any, CultureInfo.InvariantCulture, out int refNet2) ? refNet2 : 0;
-                    curPoint.refOn = int.TryParse(items[4], NumberStyles.Any, CultureInfo.InvariantCulture, out int refOn2) ? refOn2 : 0;
-                    curPoint.refOff = int.TryParse(items[5], NumberStyles.Any, CultureInfo.InvariantCulture, out int refOff2) ? refOff2 : 0;
-                    curPoint.sigNet = int.TryParse(items[6], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigNet2) ? sigNet2 : 0;
-                    curPoint.sigOn = int.TryParse(items[7], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigOn2) ? sigOn2 : 0;
-                    curPoint.sigOff = int.TryParse(items[8], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigOff2) ? sigOff2 : 0;
+                    curPoint.secondsFromStart = int.TryParse(items[2], NumberStyles.Any, CultureInfo.InvariantCulture, out int seconds) ? seconds : 0;
+                    curPoint.refNet = int.TryParse(items[3], NumberStyles.Any, CultureInfo.InvariantCulture, out int refNet) ? refNet : 0;
+                    curPoint.refOn = int.TryParse(items[4], NumberStyles.Any, CultureInfo.InvariantCulture, out int refOn) ? refOn : 0;
+                    curPoint.refOff = int.TryParse(items[5], NumberStyles.Any, CultureInfo.InvariantCulture, out int refOff) ? refOff : 0;
+                    curPoint.sigNet = int.TryParse(items[6], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigNet) ? sigNet : 0;
+                    curPoint.sigOn = int.TryParse(items[7], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigOn) ? sigOn : 0;
+                    curPoint.sigOff = int.TryParse(items[8], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigOff) ? sigOff : 0;
                     curPoint.uncorrectedTransmission = float.TryParse(items[12], NumberStyles.Any, CultureInfo.InvariantCulture, out float uncorrectedTransmission) ? uncorrectedTransmission : 0.0f;
                     curPoint.CorrFunTemp = float.TryParse(items[13], NumberStyles.Any, CultureInfo.InvariantCulture, out float corrFunTemp) ? corrFunTemp : 0.0f;
                     curPoint.TCorrectedTransmission = float.TryParse(items[14], NumberStyles.Any, CultureInfo.InvariantCulture, out float tCorrectedTransmission) ? tCorrectedTransmission : 0.0f;
@@ -317,16 +317,16 @@ namespace LISST_TAU
                     {
                         curPoint.timeStamp = new DateTime(1970, 1, 1, 0, 0, 0);
                     }
-                    curPoint.secondsFromStart = int.TryParse(items[2], NumberStyles.Any, CultureInfo.InvariantCulture, out int seconds2) ? seconds2 : 0;
-                    curPoint.refNet = int.TryParse(items[3], NumberStyles.Any, CultureInfo.InvariantCulture, out int refNet2) ? refNet2 : 0;
-                    curPoint.refOn = int.TryParse(items[4], NumberStyles.Any, CultureInfo.InvariantCulture, out int refOn2) ? refOn2 : 0;
-                    curPoint.refOff = int.TryParse(items[5], NumberStyles.Any, CultureInfo.InvariantCulture, out int refOff2) ? refOff2 : 0;
-                    curPoint.sigNet = int.TryParse(items[6], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigNet2) ? sigNet2 : 0;
-                    curPoint.sigOn = int.TryParse(items[7], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigOn2) ? sigOn2 : 0;
-                    curPoint.sigOff = int.TryParse(items[8], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigOff2) ? sigOff2 : 0;
+                    curPoint.secondsFromStart = int.TryParse(items[2], NumberStyles.Any, CultureInfo.InvariantCulture, out int seconds) ? seconds : 0;
+                    curPoint.refNet = int.TryParse(items[3], NumberStyles.Any, CultureInfo.InvariantCulture, out int refNet) ? refNet : 0;
+                    curPoint.refOn = int.TryParse(items[4], NumberStyles.Any, CultureInfo.InvariantCulture, out int refOn) ? refOn : 0;
+                    curPoint.refOff = int.TryParse(items[5], NumberStyles.Any, CultureInfo.InvariantCulture, out int refOff) ? refOff : 0;
+                    curPoint.sigNet = int.TryParse(items[6], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigNet) ? sigNet : 0;
+                    curPoint.sigOn = int.TryParse(items[7], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigOn) ? sigOn : 0;
+                    curPoint.sigOff = int.TryParse(items[8], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigOff) ? sigOff : 0;
                     curPoint.refOnStd = float.TryParse(items[9], NumberStyles.Any, CultureInfo.InvariantCulture, out float refOnStd) ? refOnStd : 0.0f;
                     curPoint.sigOnStd = float.TryParse(items[10], NumberStyles.Any, CultureInfo.InvariantCulture, out float sigOnStd) ? sigOnStd : 0.0f;
-                    curPoint.uncorrectedTransmission = float.TryParse(items[11], NumberStyles.Any, CultureInfo.InvariantCulture, out float unCorrectedTransmission) ? unCorrectedTransmission : 0.0f;
+                    curPoint.uncorrectedTransmission = float.TryParse(items[11], NumberStyles.Any, CultureInfo.InvariantCulture, out float uncorrectedTransmission) ? uncorrectedTransmission : 0.0f;
                     curPoint.CorrFunTemp = float.TryParse(items[12], NumberStyles.Any, CultureInfo.InvariantCulture, out float corrFunTemp) ? corrFunTemp : 0.0f;
                     curPoint.TCorrectedTransmission = float.TryParse(items[13], NumberStyles.Any, CultureInfo.InvariantCulture, out float tCorrectedTransmission) ? tCorrectedTransmission : 0.0f;
                     curPoint.transmission = float.TryParse(items[14], NumberStyles.Any, CultureInfo.InvariantCulture, out float transmission) ? transmission : 0.0f;
@@ -343,8 +343,8 @@ namespace LISST_TAU
                     {
                         curPoint.timeStamp = new DateTime(1970, 1, 1, 0, 0, 0);
                     }
-                    curPoint.refNet = int.TryParse(items[2], NumberStyles.Any, CultureInfo.InvariantCulture, out int refNet2) ? refNet2 : 0;
-                    curPoint.sigNet = int.TryParse(items[3], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigNet2) ? sigNet2 : 0;
+                    curPoint.refNet = int.TryParse(items[2], NumberStyles.Any, CultureInfo.InvariantCulture, out int refNet) ? refNet : 0;
+                    curPoint.sigNet = int.TryParse(items[3], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigNet) ? sigNet : 0;
                     curPoint.TCorrectedTransmission = float.TryParse(items[4], NumberStyles.Any, CultureInfo.InvariantCulture, out float tCorrectedTransmission) ? tCorrectedTransmission : 0.0f;
                     curPoint.transmission = float.TryParse(items[5], NumberStyles.Any, CultureInfo.InvariantCulture, out float transmission) ? transmission : 0.0f;
                     curPoint.beamC = float.TryParse(items[6], NumberStyles.Any, CultureInfo.InvariantCulture, out float beamC) ? beamC : 0.0f;
@@ -360,8 +360,8 @@ namespace LISST_TAU
                     {
                         curPoint.timeStamp = new DateTime(1970, 1, 1, 0, 0, 0);
                     }
-                    curPoint.refNet = int.TryParse(items[4], NumberStyles.Any, CultureInfo.InvariantCulture, out int refNet2) ? refNet2 : 0;
-                    curPoint.sigNet = int.TryParse(items[5], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigNet2) ? sigNet2 : 0;
+                    curPoint.refNet = int.TryParse(items[4], NumberStyles.Any, CultureInfo.InvariantCulture, out int refNet) ? refNet : 0;
+                    curPoint.sigNet = int.TryParse(items[5], NumberStyles.Any, CultureInfo.InvariantCulture, out int sigNet) ? sigNet : 0;
                     curPoint.transmission = float.TryParse(items[3], NumberStyles.Any, CultureInfo.InvariantCulture, out float transmission) ? transmission : 0.0f;
                     curPoint.beamC = float.TryParse(items[2], NumberStyles.Any, CultureInfo.InvariantCulture, out float beamC) ? beamC : 0.0f;
                 }
