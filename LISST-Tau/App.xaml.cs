@@ -9,7 +9,7 @@ namespace LISST_TAU
     /// </summary>
     public partial class App : Application
     {
-        public App(): base()
+        public App()
         {
             try
             {

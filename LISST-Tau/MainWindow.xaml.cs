@@ -134,7 +134,7 @@ namespace LISST_TAU
         }
         void WriteToFile(string LFile, string line)
         {
-            StreamWriter w = new System.IO.StreamWriter(LFile, true);
+            StreamWriter w = new StreamWriter(LFile, true);
             w.WriteLine(line);
             w.Close();
         }
@@ -419,8 +419,8 @@ namespace LISST_TAU
                         OneDataPoint = ConvertTauString(line);
                         beamc_List.Add(OneDataPoint.beamC);
                         transmission_List.Add(OneDataPoint.transmission);
-                        netSig_List.Add((float)OneDataPoint.sigNet);
-                        netRef_List.Add((float)OneDataPoint.refNet);
+                        netSig_List.Add(OneDataPoint.sigNet);
+                        netRef_List.Add(OneDataPoint.refNet);
                         dumpSample = false;
                     }
                     else
@@ -431,8 +431,8 @@ namespace LISST_TAU
                            OneDataPoint = ConvertTauString(line);
                            beamc_List.Add(OneDataPoint.beamC);
                            transmission_List.Add(OneDataPoint.transmission);
-                           netSig_List.Add((float)OneDataPoint.sigNet);
-                           netRef_List.Add((float)OneDataPoint.refNet);
+                           netSig_List.Add(OneDataPoint.sigNet);
+                           netRef_List.Add(OneDataPoint.refNet);
                        }
                     }
                    
