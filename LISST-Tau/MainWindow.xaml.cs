@@ -1058,7 +1058,7 @@ namespace LISST_TAU
                 Terminal trm;
                 Running = false;
                 await PortReader;
-                trm = new Terminal(19200);
+                trm = new Terminal(baud[0]);
                 trm.Owner = Application.Current.MainWindow;
                 trm.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 trm.ShowDialog();
